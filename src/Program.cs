@@ -3,7 +3,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using SocketIO.Core;
 using SocketIOClient;
 using System;
 using System.Collections.Concurrent;
@@ -89,9 +88,50 @@ namespace PC_RemoteFileService
         [JsonPropertyName("parts")]
         public List<S3PartInfo> Parts { get; set; } = new();
     }
+    public class S3PartInfo
+    {
+        [JsonPropertyName("part_number")]
+        public int PartNumber { get; set; }
+
+        [JsonPropertyName("url")]
+        public string Url { get; set; } = string.Empty;
+    }
     public class S3CompletedPart
     {
         public int PartNumber { get; set; }
         public string ETag { get; set; } = string.Empty;
+    }
+    public static class Program
+    {
+        public static async Task Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.WriteLine("usage: PC_RemoteFileService <file> <reply.json>");
+                return;
+            }
+            var data = File.ReadAllBytes(args[0]);
+            var init = JsonSerializer.Deserialize<ApiDataWrapper<S3InitResponse>>(File.ReadAllText(args[1]))!.Data;
+            using var http = new HttpClient();
+            Console.WriteLine(JsonSerializer.Serialize(await UploadPartsAsync(http, data, init)));
+        }
+
+        /// <summary>
+        /// PUTs each part's slice of the file to its URL and returns the parts with S3's ETags.
+        /// </summary>
+        public static async Task<List<S3CompletedPart>> UploadPartsAsync(HttpClient http, byte[] data, S3InitResponse init)
+        {
+            var completed = new List<S3CompletedPart>();
+            foreach (var part in init.Parts)
+            {
+                long offset = (part.PartNumber - 1) * init.PartSize;
+                var slice = data.Skip((int)offset).Take((int)init.PartSize).ToArray();
+                var content = new ProgressContent(slice, done => Console.WriteLine($"{offset + done}/{data.Length}"));
+                using var response = await http.PutAsync(part.Url, content);
+                response.EnsureSuccessStatusCode();
+                completed.Add(new S3CompletedPart { PartNumber = part.PartNumber, ETag = response.Headers.ETag?.ToString() ?? string.Empty });
+            }
+            return completed;
+        }
     }
 }
