@@ -39,17 +39,15 @@ namespace PC_RemoteFileService
         /// </summary>
         protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? ctx)
         {
-            long done = 0;
             int off = 0;
             while (off < _data.Length)
             {
                 int n = Math.Min(BufSize, _data.Length - off);
                 await stream.WriteAsync(_data, off, n);
                 off += n;
-                done += n;
                 // The callback runs on the sending task after each write, so it has to be quick
                 // and thread-tolerant.
-                _onProgress(done);
+                _onProgress(off);
             }
         }
 
